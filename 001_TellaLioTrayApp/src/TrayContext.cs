@@ -22,7 +22,7 @@ public class TrayContext : ApplicationContext
         _trayIcon = new NotifyIcon()
         {
             Text = "TellaLio",
-            Icon = new Icon(Path.Join(AppContext.BaseDirectory, "ldicon_green.ico")),
+            Icon = new Icon(Path.Combine(AppContext.BaseDirectory, "ldicon_green.ico")),
             ContextMenuStrip = new ContextMenuStrip
             {
                 Items =
@@ -92,7 +92,7 @@ public class TrayContext : ApplicationContext
 
     private static void OpenLogs(object? sender, EventArgs args)
     {
-        var logPath = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             @"Example Vendor\TellaLio_6");
         Process.Start(new ProcessStartInfo("explorer.exe", logPath));
     }
