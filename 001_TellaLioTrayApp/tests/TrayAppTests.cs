@@ -37,9 +37,9 @@ public sealed class TrayAppTests : IDisposable
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
-        public bool Exited(int milliseconds = 10000)
+        public bool Exited()
         {
-            if (!Process.WaitForExit(milliseconds))
+            if (!Process.WaitForExit(10000))
                 return false;
             Process.WaitForExit();
             return true;
@@ -55,12 +55,12 @@ public sealed class TrayAppTests : IDisposable
 
     private static Process[] Services() => Process.GetProcessesByName("TellaLio.6.Service");
 
-    private static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+    private static bool WaitFor(Func<bool> condition)
     {
         var watch = Stopwatch.StartNew();
         while (!condition())
         {
-            if (watch.ElapsedMilliseconds > milliseconds)
+            if (watch.ElapsedMilliseconds > 10000)
                 return false;
             Thread.Sleep(100);
         }
