@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace TellaLio.TrayApp;
@@ -104,17 +105,24 @@ public class TrayContext : ApplicationContext
         Close();
     }
 
-    private static void KillTellaLio()
+    private static Process? KillTellaLio()
     {
         // sc.exe needs elevation; the "runas" verb with shell execute brings up the elevation
-        // prompt.
-        Process.Start(new ProcessStartInfo
+        // prompt. When it is declined, Process.Start throws and the service is left as it is.
+        try
         {
-            FileName = "sc.exe",
-            Arguments = "stop TellaLio",
-            Verb = "runas",
-            UseShellExecute = true
-        });
+            return Process.Start(new ProcessStartInfo
+            {
+                FileName = "sc.exe",
+                Arguments = "stop TellaLio",
+                Verb = "runas",
+                UseShellExecute = true
+            });
+        }
+        catch (Win32Exception)
+        {
+            return null;
+        }
     }
 
     private void StartTellaLio()
@@ -123,13 +131,20 @@ public class TrayContext : ApplicationContext
         // without it.
         _startingHost = true;
 
-        Process.Start(new ProcessStartInfo
+        // When the elevation prompt is declined, Process.Start throws and no service is started.
+        try
         {
-            FileName = "sc.exe",
-            Arguments = "start TellaLio",
-            Verb = "runas",
-            UseShellExecute = true
-        });
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = "sc.exe",
+                Arguments = "start TellaLio",
+                Verb = "runas",
+                UseShellExecute = true
+            });
+        }
+        catch (Win32Exception)
+        {
+        }
     }
 
     private void Restart(object? sender, EventArgs args)
@@ -137,8 +152,14 @@ public class TrayContext : ApplicationContext
         _trayIcon.ShowBalloonTip(2000, "TellaLio", "TellaLio is restarting...",
             ToolTipIcon.Info);
         _restarting = true;
-        KillTellaLio();
+        var stop = KillTellaLio();
         Thread.Sleep(1000);
+        // sc.exe returns once the stop is requested, so the old service is waited for; else the
+        // poller takes it for the new one and closes the app when it ends.
+        stop?.WaitForExit();
+        if (stop?.ExitCode == 0)
+            while (Process.GetProcessesByName("TellaLio.6.Service").Length != 0)
+                Thread.Sleep(100);
         StartTellaLio();
         Thread.Sleep(500);
         _restarting = false;

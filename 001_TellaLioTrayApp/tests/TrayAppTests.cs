@@ -18,7 +18,7 @@ public sealed class TrayAppTests : IDisposable
     {
         private readonly StringBuilder _output = new();
 
-        public Child(string exe, string args)
+        public Child(string exe, string args, bool declineElevation)
         {
             Process = new Process
             {
@@ -28,6 +28,9 @@ public sealed class TrayAppTests : IDisposable
                     RedirectStandardOutput = true
                 }
             };
+            // Without sc.exe on PATH, Process.Start throws as it does when the elevation prompt is declined.
+            if (declineElevation)
+                Process.StartInfo.EnvironmentVariables["PATH"] = "/usr/bin:/bin";
             Process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             Process.Start();
             Process.BeginOutputReadLine();
@@ -46,9 +49,9 @@ public sealed class TrayAppTests : IDisposable
         }
     }
 
-    private Child Run(string exe, string args = "")
+    private Child Run(string exe, string args = "", bool declineElevation = false)
     {
-        var child = new Child(exe, args);
+        var child = new Child(exe, args, declineElevation);
         _started.Add(child.Process);
         return child;
     }
@@ -113,6 +116,20 @@ public sealed class TrayAppTests : IDisposable
         Assert.True(app.Exited());
         Assert.Equal(0, app.Process.ExitCode);
         Assert.Contains("stop", app.Output.Split('\n').Last(line => line.Trim().Length > 0));
+    }
+
+    [Fact]
+    public void DeclinedElevation_KeepsRunningAndStillExitsWhenTheServiceGoes()
+    {
+        var app = Run(Launcher, declineElevation: true);
+        Thread.Sleep(2000);
+        Assert.False(app.Process.HasExited);
+
+        StartService();
+        Thread.Sleep(2000);
+        Services()[0].Kill();
+        Assert.True(app.Exited());
+        Assert.Equal(0, app.Process.ExitCode);
     }
 
     [Fact]

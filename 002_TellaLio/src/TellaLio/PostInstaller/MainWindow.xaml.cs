@@ -137,7 +137,7 @@ namespace TellaLio.PostInstaller
             {
                 FileName = "CMD.exe",
                 CreateNoWindow = true,
-                Arguments = $"/C sc.exe failure TellaLio reset= 600 actions= restart/60000/restart/60000/run/50000 command= \"powershell.exe -ExecutionPolicy Bypass -File '{emailScriptPath}'\"",
+                Arguments = $"/C sc.exe failure TellaLio reset= 600 actions= restart/60000/restart/60000/run/50000 command= \"powershell.exe -ExecutionPolicy Bypass -File \\\"{emailScriptPath}\\\"\"",
                 Verb = "runas"
             };
             
