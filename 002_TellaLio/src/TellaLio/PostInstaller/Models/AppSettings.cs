@@ -27,5 +27,5 @@ public struct LogLevel
     /// Maps the JSON key that contains dots, which cannot be a C# property name.
     /// </summary>
     [JsonPropertyName("Microsoft.Hosting.Lifetime")]
-    public string MicrofostLogging { get; set; }
+    public string MicrosoftHostingLifetime { get; set; }
 }
